@@ -1,0 +1,3 @@
+namespace IxvaNo.Rmm.Agent;
+
+public sealed record StartupRequest(Guid Nonce, Guid? ExpectedAgentId);

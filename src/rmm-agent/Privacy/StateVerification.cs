@@ -1,0 +1,2 @@
+namespace IxvaNo.Rmm.Agent;
+public sealed record RotationReply(RotationApiStatus Status,DateTimeOffset? PreviousValidUntil=null);
