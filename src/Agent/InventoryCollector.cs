@@ -92,7 +92,7 @@ public sealed class PowerShellCollectorRunner : ICollectorRunner
             }
         }
     }
-    private static async Task<string> ReadBounded(StreamReader stream,CancellationToken token)
+    internal static async Task<string> ReadBounded(StreamReader stream,CancellationToken token)
     {
         var builder=new StringBuilder();var buffer=new char[4096];int read;
         while((read=await stream.ReadAsync(buffer.AsMemory(),token))>0)

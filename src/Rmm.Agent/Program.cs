@@ -26,6 +26,8 @@ try {
             case ["--stop-service"]: ServiceSetup.Stop(); break;
             case ["--remove-service"]: ServiceSetup.Remove(); break;
             case ["--install-service"]: ServiceSetup.Install(state); break;
+            case ["--install-service", var enrollment]: EnrollmentHandoff.InstallWithEnrollment(state, enrollment, localLog); break;
+            case ["--operator-metadata", var metadata]: OperatorMetadata.Stage(state, metadata); break;
             case ["--rustdesk-remove"]: await RustDeskAccess.Remove(state); break;
             case ["--rustdesk-setup", var tactical]: await RustDeskAccess.Install(tactical, state); break;
             case ["--rustdesk-repair"]: {

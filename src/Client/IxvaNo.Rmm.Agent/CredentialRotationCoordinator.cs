@@ -89,16 +89,16 @@ public sealed class CredentialRotationCoordinator
                 pending.Candidate,
                 token);
             if (recovery
-                && reply.Status == RotationApiStatus.AuthenticationRejected
+                && reply.Status == RotationApiStatus.CredentialValidityUnproven
                 && identity.Credential != pending.Candidate)
                 reply = await api.RotateCredentialAsync(
                     identity.DeviceId,
                     identity.Credential,
                     pending.Candidate,
                     token);
-            if (reply.Status == RotationApiStatus.AuthenticationRejected)
+            if (reply.Status == RotationApiStatus.CredentialValidityUnproven)
                 return CredentialRotationResult.AuthenticationRequired;
-            if (reply.Status != RotationApiStatus.Rotated)
+            if (reply.Status != RotationApiStatus.Committed)
                 return CredentialRotationResult.Pending;
 
             store.ReplaceVerified(identity with { Credential = pending.Candidate });

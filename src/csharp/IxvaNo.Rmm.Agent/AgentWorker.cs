@@ -173,7 +173,7 @@ public sealed partial class AgentWorker(
     async Task<bool> RecoverRotation(CancellationToken token)
     {
         var result = await new CredentialRotationCoordinator(state, api).RotateAsync(token);
-        if (result == CredentialRotationResult.Completed)
+        if (result == CredentialRotationResult.Rotated)
         {
             currentIdentity = credentials.Load() ?? throw new InvalidDataException("identity_missing");
             CredentialStatus = WorkerCredentialStatus.Normal;
