@@ -1,4 +1,6 @@
+using System.Security.Cryptography;
 using IxvaNo.Rmm.Agent;
+using IxvaNo.Rmm.Stubs;
 
 namespace IxvaNo.Rmm.Agent.Tests;
 
@@ -35,5 +37,63 @@ public sealed class TempState : IDisposable
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         return new StreamReader(stream).ReadToEnd();
+    }
+}
+
+// The agent as Program.cs joins it, against the stand-in management server on a free loopback port.
+public sealed class AgentHarness : IAsyncDisposable
+{
+    public const string Token = "enrollment-token-0123456789abcdefghij";
+    public ManagementServer Server { get; } = new();
+    public TempState Temp { get; } = new();
+    public TestClock Clock { get; } = new();
+    public ApiClient Api { get; private set; } = null!;
+    public CredentialStore Credentials { get; private set; } = null!;
+    public InventoryQueue Queue { get; private set; } = null!;
+    public AgentWorker Worker { get; private set; } = null!;
+
+    public static async Task<AgentHarness> StartAsync(ICollectorRunner? runner = null)
+    {
+        var harness = new AgentHarness();
+        harness.Server.AddToken(Token);
+        await harness.Server.StartAsync();
+        var state = harness.Temp.State;
+        harness.Api = new ApiClient(new HttpClient { BaseAddress = harness.Server.BaseAddress });
+        harness.Credentials = new CredentialStore(state);
+        harness.Queue = new InventoryQueue(state);
+        harness.Worker = new AgentWorker(harness.Api, harness.Credentials, state, harness.Queue,
+            new InventoryCollector(runner ?? new PowerShellCollectorRunner()), new AgentOptions(), new LocalLog(state), harness.Clock);
+        return harness;
+    }
+
+    public static Bootstrap NewBootstrap(string token = Token) => new(Guid.NewGuid(), NewCredential(), token);
+
+    public static string NewCredential() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    // An enrolled agent: enrolls through the agent's own ApiClient and saves the identity as the worker does.
+    public async Task<AgentIdentity> EnrollAsync()
+    {
+        var identity = await Api.EnrollAsync(NewBootstrap(), default);
+        Credentials.Save(identity);
+        return identity;
+    }
+
+    public async Task<TimeSpan> CycleAsync(double advanceSeconds = 0)
+    {
+        await Clock.DelayAsync(TimeSpan.FromSeconds(advanceSeconds), default);
+        return await Worker.RunCycleAsync(default);
+    }
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var watch = System.Diagnostics.Stopwatch.StartNew(); !condition(); await Task.Delay(20))
+            if (watch.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("condition not reached");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Worker.StopAsync(default);
+        await Server.DisposeAsync();
+        Temp.Dispose();
     }
 }
