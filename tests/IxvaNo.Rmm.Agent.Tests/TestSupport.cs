@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using IxvaNo.Rmm.Agent;
 using IxvaNo.Rmm.Stubs;
 
@@ -96,4 +97,18 @@ public sealed class AgentHarness : IAsyncDisposable
         await Server.DisposeAsync();
         Temp.Dispose();
     }
+}
+
+// Collector output for chosen sections; any other section fails as a collector would.
+public sealed class SampleRunner : ICollectorRunner
+{
+    public static readonly Dictionary<string, string> Sections = new()
+    {
+        ["System"] = """{"partial":false,"data":{"firmware":{"vendor":"Contoso","motherboard":{"manufacturer":"Contoso","product":"B1"}},"os":{"name":"Windows 11 Pro","activation_status":"licensed"}}}""",
+        ["Security"] = """{"partial":true,"data":{"security":{"tpm":{"present":true},"bitlocker":[],"defender":{},"firewall":{},"windows_update":{},"antivirus":[{"name":"Defender","product_state":397568}]}}}""",
+        ["Software"] = """{"partial":false,"data":{"software":[{"name":"Editor","version":"1","publisher":"X","install_location":"C:\\Users\\ann"}]}}"""
+    };
+
+    public Task<JsonObject> RunAsync(string section, CancellationToken token) =>
+        Sections.TryGetValue(section, out var json) ? Task.FromResult(JsonNode.Parse(json)!.AsObject()) : throw new IOException("collector_failed");
 }
