@@ -62,4 +62,16 @@ public sealed class StateAndPolicyTests
         Assert.Equal(TimeSpan.FromMinutes(10), RetryPolicy.Delay(1, 1, TimeSpan.FromMinutes(10)));
         Assert.Equal(TimeSpan.FromSeconds(40), RetryPolicy.Delay(4, 1, TimeSpan.FromSeconds(3)));
     }
+
+    [Fact]
+    public void StartupHandoffMatchesOnlyASuccessfulResultForTheRequestAndItsExpectedAgent()
+    {
+        var agentId = Guid.NewGuid();
+        var request = new StartupRequest(Guid.NewGuid(), agentId);
+        Assert.True(EnrollmentHandoff.Matches(request, new StartupResult(request.Nonce, agentId, true, AgentEvent.HandoffCompleted)));
+        Assert.False(EnrollmentHandoff.Matches(request, new StartupResult(Guid.NewGuid(), agentId, true, AgentEvent.HandoffCompleted)));
+        Assert.False(EnrollmentHandoff.Matches(request, new StartupResult(request.Nonce, agentId, false, AgentEvent.EnrollmentTokenRejected)));
+        Assert.False(EnrollmentHandoff.Matches(request, new StartupResult(request.Nonce, Guid.NewGuid(), true, AgentEvent.IdentityPreserved)));
+        Assert.True(EnrollmentHandoff.Matches(request with { ExpectedAgentId = null }, new StartupResult(request.Nonce, Guid.NewGuid(), true, AgentEvent.WaitingForEnrollment)));
+    }
 }
