@@ -55,10 +55,10 @@ public static class ServiceSetup
         if (service.Status != ServiceControllerStatus.Stopped) throw new InvalidOperationException("service_running");
     }
 
-    static bool Exists()
+    internal static bool Exists(string name = ServiceName)
     {
         var services = ServiceController.GetServices();
-        try { return services.Any(s => s.ServiceName.Equals(ServiceName, StringComparison.OrdinalIgnoreCase)); }
+        try { return services.Any(s => s.ServiceName.Equals(name, StringComparison.OrdinalIgnoreCase)); }
         finally { foreach (var service in services) service.Dispose(); }
     }
 

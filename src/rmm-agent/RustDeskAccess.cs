@@ -27,19 +27,7 @@ public static class RustDeskAccess
         return File.Exists(path) ? path : null;
     }
 
-    public static bool ServiceExists()
-    {
-        using var service = new ServiceController(ServiceName);
-        try
-        {
-            _ = service.Status;
-            return true;
-        }
-        catch (InvalidOperationException)
-        {
-            return false;
-        }
-    }
+    public static bool ServiceExists() => ServiceSetup.Exists(ServiceName);
 
     public static uint ConsoleSession() => OperatingSystem.IsWindows() ? WTSGetActiveConsoleSessionId() : uint.MaxValue;
 
