@@ -68,6 +68,21 @@ public sealed class CycleTests
     }
 
     [Fact]
+    public async Task UnreadableRotationStateDefersTheCycleAndKeepsTheIdentity()
+    {
+        await using var agent = await AgentHarness.StartAsync();
+        var identity = await agent.EnrollAsync();
+        agent.Temp.State.Write(CredentialRotationCoordinator.PendingFile, new { schema_version = 1, candidate = identity.Credential });
+
+        Assert.Equal(CredentialRotationResult.InvalidState, await new CredentialRotationCoordinator(agent.Temp.State, agent.Api).RotateAsync(default));
+        await agent.CycleAsync();
+
+        Assert.Equal(WorkerCredentialStatus.ServerUnreachable, agent.Worker.CredentialStatus);
+        Assert.Contains("RotationPending", agent.Temp.Log);
+        Assert.Equal(identity, agent.Credentials.Load());
+    }
+
+    [Fact]
     public async Task RevokedCredentialStopsRequestsUntilADifferentValidOneIsInstalled()
     {
         await using var agent = await AgentHarness.StartAsync();
@@ -86,6 +101,11 @@ public sealed class CycleTests
         var replacement = AgentHarness.NewCredential();
         agent.Server.SetCredential(identity.DeviceId, replacement);
         agent.Credentials.Save(identity with { Credential = replacement });
+        var address = agent.Server.BaseAddress;
+        await agent.Server.DisposeAsync();
+        await agent.CycleAsync(60);
+        Assert.Equal(WorkerCredentialStatus.AuthenticationRequired, agent.Worker.CredentialStatus);
+        await agent.Server.StartAsync($"http://{address.Authority}");
         await agent.CycleAsync(60);
 
         Assert.False(agent.Temp.Has(AgentWorker.AuthenticationMarkerFile));

@@ -106,6 +106,7 @@ public sealed class CredentialRotationCoordinator
             return CredentialRotationResult.Rotated;
         }
         catch (Exception ex) when (ex is IOException
+            or InvalidDataException
             or UnauthorizedAccessException
             or CryptographicException
             or JsonException

@@ -242,7 +242,12 @@ public sealed partial class AgentWorker(
         }
         SaveAuthenticationMarker(replacement);
         currentIdentity = replacement;
-        await api.HeartbeatAsync(replacement, collector.LastRustDesk, token, null);
+        try { await api.HeartbeatAsync(replacement, collector.LastRustDesk, token, null); }
+        catch (Exception exception) when (exception is not ApiFailure { Status: 401 or 403 })
+        {
+            state.ReplaceVerified(AuthenticationMarkerFile, marker, read => read == marker);
+            throw;
+        }
         if (credentials.Load() != replacement) return TimeSpan.FromSeconds(60);
         var rotationPath = state.PathFor("credential-rotation.bin");
         if (File.Exists(rotationPath)) File.Move(rotationPath, state.PathFor("credential-rotation-forensic-" + Guid.NewGuid().ToString("N") + ".bin"));
