@@ -175,3 +175,8 @@ public static class RustDeskAccess
         }
     }
 }
+
+public sealed record RemoteMaterial(Guid Generation, string Password, bool Uploaded, bool Applied = false)
+{
+    public override string ToString() => "RemoteMaterial { protected }";
+}
