@@ -84,8 +84,8 @@ public sealed class ProtectedState
         Root = root;
         this.protector = protector;
         this.secure = secure;
-        for (DirectoryInfo? w = new(root); w != null; w = w.Parent)
-            if (w.LinkTarget is not null || (w.Exists && (w.Attributes & FileAttributes.ReparsePoint) != 0))
+        for (DirectoryInfo? directory = new(root); directory != null; directory = directory.Parent)
+            if (directory.LinkTarget is not null || (directory.Exists && (directory.Attributes & FileAttributes.ReparsePoint) != 0))
                 throw new IOException("state_reparse_point");
         if (secure)
         {
@@ -109,12 +109,12 @@ public sealed class ProtectedState
     public string PathFor(string name)
     {
         if (Path.GetFileName(name) != name) throw new InvalidDataException("invalid_state_name");
-        var p = Path.Combine(Root, name);
-        if (new FileInfo(p).LinkTarget is not null
-            || (File.Exists(p) && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0))
+        var path = Path.Combine(Root, name);
+        if (new FileInfo(path).LinkTarget is not null
+            || (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0))
             throw new IOException("state_reparse_point");
-        if (secure && File.Exists(p)) CheckAcl(new FileInfo(p).GetAccessControl());
-        return p;
+        if (secure && File.Exists(path)) CheckAcl(new FileInfo(path).GetAccessControl());
+        return path;
     }
 
     /// <summary>
@@ -122,12 +122,12 @@ public sealed class ProtectedState
     /// </summary>
     public static void VerifyProtectedInput(string path)
     {
-        var f = new FileInfo(path);
-        for (DirectoryInfo? w = f.Directory; w != null; w = w.Parent)
-            if (w.LinkTarget is not null) throw new IOException("input_reparse_point");
-        if (f.LinkTarget is not null) throw new IOException("input_reparse_point");
-        CheckAcl(f.Directory!.GetAccessControl());
-        CheckAcl(f.GetAccessControl());
+        var file = new FileInfo(path);
+        for (DirectoryInfo? directory = file.Directory; directory != null; directory = directory.Parent)
+            if (directory.LinkTarget is not null) throw new IOException("input_reparse_point");
+        if (file.LinkTarget is not null) throw new IOException("input_reparse_point");
+        CheckAcl(file.Directory!.GetAccessControl());
+        CheckAcl(file.GetAccessControl());
     }
 
     private static void CheckAcl(FileSystemSecurity security)
@@ -157,10 +157,10 @@ public sealed class ProtectedState
         string name,
         Func<System.Text.Json.JsonElement, bool>? validate = null)
     {
-        var p = PathFor(name);
-        if (!File.Exists(p)) return default;
-        if (new FileInfo(p).Length > 2_158_592) throw new InvalidDataException("state_too_large");
-        var encrypted = File.ReadAllBytes(p);
+        var path = PathFor(name);
+        if (!File.Exists(path)) return default;
+        if (new FileInfo(path).Length > 2_158_592) throw new InvalidDataException("state_too_large");
+        var encrypted = File.ReadAllBytes(path);
         byte[] clear = [];
         try
         {

@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 
 if (!OperatingSystem.IsWindows()) { Console.Error.WriteLine("windows_required"); return 2; }
 try {
-    if (args is [{ } stop and ("--stop-service" or "--remove-service")]) {
-        if (stop == "--stop-service") ServiceSetup.Stop(); else ServiceSetup.Remove();
+    if (args is [{ } command and ("--stop-service" or "--remove-service")]) {
+        if (command == "--stop-service") ServiceSetup.Stop(); else ServiceSetup.Remove();
         return 0;
     }
     // No SCM event-source authority exists outside a recognized command context.
@@ -29,7 +29,7 @@ try {
             case ["--install-service", var enrollment]: EnrollmentHandoff.InstallWithEnrollment(state, enrollment, localLog); break;
             case ["--operator-metadata", var metadata]: OperatorMetadata.Stage(state, metadata); break;
             case ["--rustdesk-remove"]: await RustDeskAccess.Remove(state); break;
-            case ["--rustdesk-setup", var tactical]: await RustDeskAccess.Install(tactical, state); break;
+            case ["--rustdesk-setup", var installer]: await RustDeskAccess.Install(installer, state); break;
             case ["--rustdesk-repair"]: {
                 var serviceChanged = RustDeskAccess.RepairServiceConfiguration();
                 var sessionChanged = RustDeskAccess.BindToConsoleSession();
