@@ -55,7 +55,7 @@ public sealed class ApiClient { HttpClient http; bool supportsExtendedInventory;
  public async Task<RotationReply> RotateCredentialAsync(Guid deviceId,string bearer,string candidate,CancellationToken token)
  {
   using var request=new HttpRequestMessage(HttpMethod.Put,$"agent/devices/{deviceId}/credential");
-  request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",bearer);
+  request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",bearer);
   request.Content=BufferedJson(new{new_credential=candidate});
   using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);
   if(response.StatusCode==System.Net.HttpStatusCode.Unauthorized)

@@ -170,9 +170,8 @@ public sealed class ProtectedState
                 using var document = System.Text.Json.JsonDocument.Parse(clear);
                 if (!validate(document.RootElement)) throw new InvalidDataException("state_invalid");
             }
-            T value = System.Text.Json.JsonSerializer.Deserialize<T>(clear)
+            return System.Text.Json.JsonSerializer.Deserialize<T>(clear)
                 ?? throw new InvalidDataException("state_invalid");
-            return value;
         }
         finally
         {

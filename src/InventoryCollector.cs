@@ -77,8 +77,7 @@ public sealed class PowerShellCollectorRunner : ICollectorRunner
     {
         try
         {
-            var tasks=new[]{output,error,process.WaitForExitAsync(token)};
-            await Task.WhenAll(tasks).WaitAsync(token);
+            await Task.WhenAll(output,error,process.WaitForExitAsync(token)).WaitAsync(token);
         }
         finally
         {
@@ -97,7 +96,7 @@ public sealed class PowerShellCollectorRunner : ICollectorRunner
         var builder=new StringBuilder();var buffer=new char[4096];int read;
         while((read=await stream.ReadAsync(buffer.AsMemory(),token))>0)
         {
-            if(builder.Length+read>2093056)
+            if(builder.Length+read>PrivacyContract.MaxPayloadBytes)
             throw new InvalidDataException("collector_output_too_large");
             builder.Append(buffer,0,read);
         }
